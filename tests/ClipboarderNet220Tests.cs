@@ -35,13 +35,13 @@ namespace Clipboarder.Tests
     public class ClipboarderNet220Tests
     {
         private readonly ScriptFunction newSize = new ScriptFunction();
-        private readonly ScriptFunction writeSetting = new ScriptFunction();
 
         /// <summary>
         /// Starts the native side as the script does and returns what it writes back at Dispose.
         /// </summary>
         private Dictionary<string, string> Run(ScriptFunction localized, string hotKey1 = "K", int checkedVersion = 220)
         {
+            var writeSetting = new ScriptFunction();
             var clipboarder = new ClipboarderNet220();
             clipboarder.CheckVersion(checkedVersion);
             clipboarder.Init(newSize, localized, writeSetting, "/gadget");
@@ -121,7 +121,6 @@ namespace Clipboarder.Tests
             string failed = Run(new ScriptFunction(args => { throw new InvalidOperationException("no text"); }))["Title"];
             Assert.StartsWith("Error: Title: ", failed);
 
-            writeSetting.Calls.Clear();
             string cut = Run(new ScriptFunction(args => new string('x', 5000)))["Title"];
             Assert.Equal(new string('x', 3071), cut);
         }
