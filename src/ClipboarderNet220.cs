@@ -151,21 +151,23 @@ namespace Clipboarder
 
         public String GetSoundFile(string SoundFile, string SoundFileTitle)
         {
-            OpenFileDialog openFileDialog = new OpenFileDialog();
-            // Starts in the folder of the current sound file. Cancelling returns the old path
-            // unchanged.
-            openFileDialog.InitialDirectory = Path.GetDirectoryName(SoundFile);
-            openFileDialog.Filter = "*.wav|*.wav|*.*|*.*";
-            openFileDialog.RestoreDirectory = true;
-            openFileDialog.Title = SoundFileTitle;
+            using (OpenFileDialog openFileDialog = new OpenFileDialog())
+            {
+                // Starts in the folder of the current sound file. Cancelling returns the old path
+                // unchanged.
+                openFileDialog.InitialDirectory = Path.GetDirectoryName(SoundFile);
+                openFileDialog.Filter = "*.wav|*.wav|*.*|*.*";
+                openFileDialog.RestoreDirectory = true;
+                openFileDialog.Title = SoundFileTitle;
 
-            if (openFileDialog.ShowDialog() == DialogResult.OK)
-            {
-                return openFileDialog.FileName;
-            }
-            else
-            {
-                return SoundFile;
+                if (openFileDialog.ShowDialog() == DialogResult.OK)
+                {
+                    return openFileDialog.FileName;
+                }
+                else
+                {
+                    return SoundFile;
+                }
             }
         }
 
