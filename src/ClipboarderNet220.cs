@@ -181,7 +181,7 @@ namespace Clipboarder
                 // characters, null or an empty string give 0.
                 if (HotKey1[0] >= 'A' && HotKey1[0] <= 'Z' || HotKey1[0] >= '0' && HotKey1[0] <= '9')
                 {
-                    HotKey1Int = (int)HotKey1[0];
+                    HotKey1Int = HotKey1[0];
                 }
                 else if (HotKey1[0] == ' ')
                 {
@@ -194,7 +194,7 @@ namespace Clipboarder
             {
                 if (HotKey2[0] >= 'A' && HotKey2[0] <= 'Z' || HotKey2[0] >= '0' && HotKey2[0] <= '9')
                 {
-                    HotKey2Int = (int)HotKey2[0];
+                    HotKey2Int = HotKey2[0];
                 }
                 else if (HotKey2[0] == ' ')
                 {
